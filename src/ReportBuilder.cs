@@ -57,7 +57,7 @@ namespace EvriTec
             bool hasJnp = p.Stats.JuniperLines > 0;
             // A Juniper-only run emits no ASA section; when nothing was recognised the ASA section
             // is still attempted.
-            bool hasAsa = p.Stats.AsaLines > 0 || !hasJnp; // default to ASA when nothing parsed at all
+            bool hasAsa = p.Stats.AsaLines > 0 || !hasJnp;
             var sb = new StringBuilder();
 
             if (hasAsa)
@@ -137,7 +137,7 @@ namespace EvriTec
             {
                 // Hosts already named in the zone get no new address object, so the set below
                 // refers to the existing name.
-                if (book != null && book.NameFor(zone, ip) != null) continue; // already exists - reuse, don't emit
+                if (book != null && book.NameFor(zone, ip) != null) continue;
                 sb.AppendLine(pre + " address " + ip + " " + ip + "/32");
             }
 
